@@ -1,0 +1,63 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Platform.Storage;
+using Avalonia.Styling;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Agent;
+using Agent.Models;
+using Agent.Services;
+using Agent.Utils;
+using System;
+
+namespace Agent.Views
+{
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+            MaxWidth = 340;
+        }
+
+        private static Control BuildCapitalizedText()
+        {
+            var text = new TextBlock();
+            // With no path, the binding takes the DataContext itself, so the text shows the
+            // converted form of the bound item.
+            text.Bind(TextBlock.TextProperty, new Binding { Converter = CapitalizeConverter.Instance });
+            return text;
+        }
+
+        private static Panel BuildHorizontalPanel()
+        {
+            return new StackPanel { Orientation = Orientation.Horizontal };
+        }
+
+        private static Control BuildHourCell()
+        {
+            var grid = new Grid();
+
+            var border = new Border();
+            border.Classes.Add("hour-cell");
+            grid.Children.Add(border);
+
+            var buckets = new ItemsControl();
+            // Resolved against the cell's DataContext, so each cell lists only its own buckets.
+            buckets.Bind(ItemsControl.ItemsSourceProperty, new Binding("Buckets"));
+            // The template makes a new horizontal StackPanel for each ItemsControl, so buckets sit
+            // side by side.
+            buckets.ItemsPanel = new FuncTemplate<Panel>(BuildHorizontalPanel);
+            buckets.ItemTemplate = new FuncDataTemplate<TimelineBucketRow>((row, scope) => BuildBucketRow());
+            border.Child = buckets;
+
+            return grid;
+        }
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using Agent.ViewModels;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Documents;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Material.Icons;
+using Material.Icons.Avalonia;
+using IOPath = System.IO.Path;
+
+namespace Agent.Views;
+
+public partial class MainWindow : Window
+{
+        /// <summary>
+        /// Builds one timeline slot as a button whose content binds by path to its data context, so
+        /// the same cell serves every slot.
+        /// </summary>
+        private Control BuildTimelineBucketCell()
+        {
+            var bucketButton = new Button();
+            bucketButton.Classes.Add("slot-cell");
+            // Registered for direct and bubbling routes so the handler also fires for clicks that
+            // reach the button from its content.
+            bucketButton.AddHandler(
+                Button.ClickEvent,
+                TimelineBucketButton_Click,
+                RoutingStrategies.Direct | RoutingStrategies.Bubble);
+            // An empty binding path puts the whole data context into Tag. The click handler reads
+            // it as a DateTimeOffset, and anything else becomes a null bucket start.
+            bucketButton.Bind(Control.TagProperty, new Binding());
+            bucketButton.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+
+            var bucketGrid = new Grid
+            {
+                RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto"),
+                RowSpacing = 4
+            };
+            bucketButton.Content = bucketGrid;
+
+            var labelText = new TextBlock
+            {
+                FontSize = 12,
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            labelText.Classes.Add("muted-text");
+            labelText.Bind(TextBlock.TextProperty, new Binding("Label"));
+            bucketGrid.Children.Add(labelText);
+
+            var trackBorder = new Border();
+            Grid.SetRow(trackBorder, 1);
+            trackBorder.Classes.Add("slot-track");
+            var barBorder = new Border();
+            barBorder.Classes.Add("slot-bar");
+            // Each state flag toggles its own class, and the styles map these classes to bar
+            // colours.
+            barBorder.BindClass("bucket-running", new Binding("IsRunning"), null);
+            barBorder.BindClass("bucket-active", new Binding("IsActive"), null);
+            barBorder.BindClass("bucket-inactive", new Binding("IsInactive"), null);
+            barBorder.BindClass("bucket-break", new Binding("IsBreak"), null);
+            barBorder.BindClass("bucket-stopped", new Binding("IsStopped"), null);
+            // The bar's height comes from the item and sits inside the fixed slot track.
+            barBorder.Bind(Layoutable.HeightProperty, new Binding("BarHeight"));
+            trackBorder.Child = barBorder;
+            bucketGrid.Children.Add(trackBorder);
+
+            var durationText = new TextBlock
+            {
+                FontSize = 14,
+                FontWeight = FontWeight.SemiBold,
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            Grid.SetRow(durationText, 2);
+            durationText.Bind(TextBlock.TextProperty, new Binding("DurationText"));
+            bucketGrid.Children.Add(durationText);
+
+            var statusText = new TextBlock
+            {
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            Grid.SetRow(statusText, 3);
+            statusText.Classes.Add("slot-status");
+            statusText.BindClass("bucket-active", new Binding("IsActive"), null);
+            statusText.BindClass("bucket-running", new Binding("IsRunning"), null);
+            statusText.BindClass("bucket-inactive", new Binding("IsInactive"), null);
+            statusText.BindClass("bucket-break", new Binding("IsBreak"), null);
+            statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            bucketGrid.Children.Add(statusText);
+
+            return bucketButton;
+        }
+
+        private void TimelineBucketButton_Click(object? sender, RoutedEventArgs eventArguments)
+        {
+            var resolvedSender = NormalizeSender(sender);
+            // A sender that is not a Button gives a null start to the interaction service.
+            var bucketStart = resolvedSender is Button timelineBucketButton
+                ? timelineBucketButton.Tag as DateTimeOffset?
+                : null;
+            var interactionDecision = maintheSlotMonitorInteractionService.ResolveTimelineBucketClick(
+                bucketStart,
+                maintheOperationalState,
+                maintheLocale);
+            // The click is marked handled on both paths so it never bubbles past the slot.
+            if (!interactionDecision.ShouldOpenBreakReport)
+            {
+                eventArguments.Handled = true;
+                return;
+            }
+
+            OpenBreakReport(interactionDecision.RequestedReportMode);
+            eventArguments.Handled = true;
+        }
+}
