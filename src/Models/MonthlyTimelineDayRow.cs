@@ -13,6 +13,18 @@ public sealed record MonthlyTimelineDayRow(
 {
     public string TotalText => DashboardDisplayText.FormatDuration(TotalMinutes);
 
+    public string DateLabel => HeadingText;
+
+    public string DurationText => TotalText;
+
+    public string StatusLabel => StatusText;
+
+    public bool IsRunning => HasCurrentBucket;
+
+    public bool IsActive => !HasCurrentBucket && HasEvidenceBuckets && !IsInactiveDaySummary;
+
+    public bool IsInactive => !HasCurrentBucket && HasEvidenceBuckets && IsInactiveDaySummary;
+
     public bool HasCurrentBucket => Buckets.Any(x => x.IsRunning);
 
     public int ActiveBucketCount => Buckets.Count(x => x.Status is TimelineBucketStatus.Active or TimelineBucketStatus.Mixed);

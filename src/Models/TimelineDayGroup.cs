@@ -13,6 +13,8 @@ public sealed record TimelineDayGroup(
 {
     public string TotalText => DashboardDisplayText.FormatDuration(TotalMinutes);
 
+    public string DayLabel => HeadingText;
+
     public string SummaryText =>
         $"{TotalText} tracked, {Math.Clamp(ActivePercent, 0, 100)}% active";
 

@@ -53,11 +53,11 @@ public static class DashboardSnapshotBuilder
 
         return new DailySummarySnapshot(
             TotalMinutes: totalMinutes,
-            ActivityPercent: weightedActivity,
-            NonActivityPercent: nonActivity,
-            WorkdayProgressPercent: workdayProgressPercent,
-            StatusText: statusText,
-            TrackingIssue: null);
+            ActivePercent: weightedActivity,
+            InactivePercent: nonActivity,
+            WorkdayPercent: workdayProgressPercent,
+            Narrative: statusText,
+            Subtitle: null);
     }
 
     public static TimelineSnapshot BuildTimeline(
@@ -122,9 +122,9 @@ public static class DashboardSnapshotBuilder
 
                 return new TimelineDayGroup(
                     Date: group.Key,
-                    Heading: BuildDayHeading(group.Key, now.Date),
+                    HeadingText: BuildDayHeading(group.Key, now.Date),
                     TotalMinutes: totalMinutes,
-                    ActivityPercent: activity,
+                    ActivePercent: activity,
                     Buckets: buckets);
             })
             .Where(group => group.TotalMinutes > 0)
@@ -133,17 +133,17 @@ public static class DashboardSnapshotBuilder
         return new TimelineSnapshot(
             Period: period,
             DisplayMode: TimelineDisplayMode.BucketGroups,
-            SelectedDate: anchorDate,
-            Title: period switch
+            AnchorDate: anchorDate,
+            TitleText: period switch
             {
                 TimelinePeriod.Week => "Weekly evidence timeline",
                 TimelinePeriod.Month => "Monthly evidence timeline",
                 _ => "Daily evidence timeline"
             },
-            PeriodLabel: BuildPeriodLabel(period, anchorDate),
+            PeriodLabelText: BuildPeriodLabel(period, anchorDate),
             SelectedPeriodTotalText: BuildSelectedPeriodTotalText(dayGroups.Sum(x => x.TotalMinutes), period),
             CanNavigateNext: CanNavigateNext(period, anchorDate, now.Date),
-            EmptyState: BuildEmptyState(period),
+            EmptyStateText: BuildEmptyState(period),
             Days: dayGroups,
             MonthDays: Array.Empty<MonthlyTimelineDayRow>());
     }
@@ -189,9 +189,9 @@ public static class DashboardSnapshotBuilder
                 var buckets = BuildBucketsForDay(normalizedSessions, group.Key, group.Key.AddDays(1), now, false, bucketSamples, breaks);
                 return new MonthlyTimelineDayRow(
                     Date: group.Key,
-                    Heading: BuildDayHeading(group.Key, now.Date),
+                    HeadingText: BuildDayHeading(group.Key, now.Date),
                     TotalMinutes: totalMinutes,
-                    ActivityPercent: activity,
+                    ActivePercent: activity,
                     Buckets: buckets);
             })
             .Where(row => row.TotalMinutes > 0)
@@ -200,12 +200,12 @@ public static class DashboardSnapshotBuilder
         return new TimelineSnapshot(
             Period: TimelinePeriod.Month,
             DisplayMode: TimelineDisplayMode.DailySummary,
-            SelectedDate: anchorDate,
-            Title: "Monthly evidence timeline",
-            PeriodLabel: BuildPeriodLabel(TimelinePeriod.Month, anchorDate),
+            AnchorDate: anchorDate,
+            TitleText: "Monthly evidence timeline",
+            PeriodLabelText: BuildPeriodLabel(TimelinePeriod.Month, anchorDate),
             SelectedPeriodTotalText: BuildSelectedPeriodTotalText(dayRows.Sum(x => x.TotalMinutes), TimelinePeriod.Month),
             CanNavigateNext: CanNavigateNext(TimelinePeriod.Month, anchorDate, now.Date),
-            EmptyState: BuildEmptyState(TimelinePeriod.Month),
+            EmptyStateText: BuildEmptyState(TimelinePeriod.Month),
             Days: Array.Empty<TimelineDayGroup>(),
             MonthDays: dayRows);
     }
@@ -302,8 +302,8 @@ public static class DashboardSnapshotBuilder
                     : TimelineBucketStatus.Tracked;
 
             rows.Add(new TimelineBucketRow(
-                Start: bucketStart,
-                End: bucketEnd,
+                StartTime: bucketStart,
+                EndTime: bucketEnd,
                 TrackedMinutes: Math.Clamp(trackedMinutes, 0, BucketMinutes),
                 ActivityPercent: Math.Clamp(averageActivity, 0, 100),
                 Status: status));

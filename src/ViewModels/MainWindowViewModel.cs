@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Agent.Models;
 using Agent.Services;
+using Agent.Utils;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -76,6 +77,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
     [ObservableProperty]
     private string _pendingTotalText = "Pending 0";
+
+    [ObservableProperty]
+    private bool _hasPendingSync;
 
     [ObservableProperty]
     private string _pendingStatusText = "Pending status: clear";
@@ -787,6 +791,7 @@ public partial class MainWindowViewModel : ViewModelBase
         LastScreenshotText = BuildLastScreenshotText(snapshot.LastScreenshotUtc);
         PendingText = $"Pending sync: {snapshot.PendingCounts.LifecycleOperations} lifecycle ops, {snapshot.PendingCounts.Activities} activities, {snapshot.PendingCounts.ScreenshotBatches} screenshot batches, {snapshot.PendingCounts.AppUsageSessions} app sessions, {snapshot.PendingCounts.TimeInvalidations} time invalidations";
         PendingTotalText = $"Pending {snapshot.PendingCounts.Total}";
+        HasPendingSync = snapshot.PendingCounts.Total > 0;
         PendingStatusText = snapshot.PendingStatusText;
         DiagnosticsCountsText = $"Queue: {snapshot.PendingCounts.Total} total ({snapshot.PendingCounts.LifecycleOperations} lifecycle, {snapshot.PendingCounts.Activities} activities, {snapshot.PendingCounts.ScreenshotBatches} screenshots, {snapshot.PendingCounts.AppUsageSessions} apps, {snapshot.PendingCounts.TimeInvalidations} invalidations)";
         ScreenshotsEnabled = snapshot.ScreenshotsEnabled;

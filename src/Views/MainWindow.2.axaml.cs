@@ -23,7 +23,6 @@ namespace Agent.Views
         public MainWindow()
         {
             InitializeComponent();
-            MaxWidth = 340;
         }
 
         private static Control BuildCapitalizedText()
@@ -40,7 +39,7 @@ namespace Agent.Views
             return new StackPanel { Orientation = Orientation.Horizontal };
         }
 
-        private static Control BuildHourCell()
+        private Control BuildHourCell()
         {
             var grid = new Grid();
 
@@ -54,7 +53,7 @@ namespace Agent.Views
             // The template makes a new horizontal StackPanel for each ItemsControl, so buckets sit
             // side by side.
             buckets.ItemsPanel = new FuncTemplate<Panel>(BuildHorizontalPanel);
-            buckets.ItemTemplate = new FuncDataTemplate<TimelineBucketRow>((row, scope) => BuildBucketRow());
+            buckets.ItemTemplate = new FuncDataTemplate<TimelineBucketRow>((row, scope) => BuildTimelineBucketCell());
             border.Child = buckets;
 
             return grid;

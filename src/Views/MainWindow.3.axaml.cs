@@ -12,6 +12,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using IOPath = System.IO.Path;
@@ -101,22 +102,24 @@ public partial class MainWindow : Window
         private void TimelineBucketButton_Click(object? sender, RoutedEventArgs eventArguments)
         {
             var resolvedSender = NormalizeSender(sender);
-            // A sender that is not a Button gives a null start to the interaction service.
-            var bucketStart = resolvedSender is Button timelineBucketButton
-                ? timelineBucketButton.Tag as DateTimeOffset?
-                : null;
-            var interactionDecision = maintheSlotMonitorInteractionService.ResolveTimelineBucketClick(
-                bucketStart,
-                maintheOperationalState,
-                maintheLocale);
-            // The click is marked handled on both paths so it never bubbles past the slot.
-            if (!interactionDecision.ShouldOpenBreakReport)
+            // The button's Tag holds its bucket row; the view model opens the drawer on it.
+            if (resolvedSender is Button { Tag: Agent.Models.TimelineBucketRow bucket } timelineBucketButton)
             {
-                eventArguments.Handled = true;
-                return;
+                SetSelectedTimelineBucketControl(timelineBucketButton);
+                _viewModel.SelectTimelineBucket(bucket);
             }
 
-            OpenBreakReport(interactionDecision.RequestedReportMode);
+            // The click is marked handled so it never bubbles past the slot.
             eventArguments.Handled = true;
+        }
+
+        /// <summary>
+        /// A click raised by content inside a button resolves to the button itself.
+        /// </summary>
+        private static object? NormalizeSender(object? sender)
+        {
+            return sender is Control control and not Button
+                ? control.FindAncestorOfType<Button>() ?? sender
+                : sender;
         }
 }

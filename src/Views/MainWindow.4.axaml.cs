@@ -29,18 +29,6 @@ namespace Agent.Views;
 
 public partial class MainWindow : Window
 {
-    private bool IsPopupShown => FloatingSettingsPopup.IsOpen || FloatingProjectsPopup.IsOpen || FloatingReportsPopup.IsOpen || FloatingWindowsActivityPopup.IsOpen || FloatingUpdatePanel.IsVisible;
-    
-    private void TimelineBucketButton_Click(object? sender, RoutedEventArgs e)
-    {
-        // Clicks raised while the timeline selection is still loading are ignored, so they neither
-        // mark the detail view as chosen by the user nor open it.
-        if (_isLoadingTimelineSelection) return;
-        
-        IsTodayDetailUserSelected = true;
-        ShowTodayDetail();
-    }
-
     // Row of the weekly timeline: day label and summary on the left, hour columns on the right.
     private Control BuildWeekDayRow()
     {

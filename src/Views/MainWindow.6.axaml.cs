@@ -14,10 +14,10 @@ namespace Agent.Views
         {
             // The item argument is ignored because every value comes from bindings on the button's
             // DataContext, which resolve property names at runtime.
-            return new FuncDataTemplate<object>((_, _) => BuildTimelineBucketButton());
+            return new FuncDataTemplate<object>((_, _) => BuildTimelineDrawerBucketButton());
         }
 
-        private Button BuildTimelineBucketButton()
+        private Button BuildTimelineDrawerBucketButton()
         {
             var button = new Button
             {
@@ -82,16 +82,6 @@ namespace Agent.Views
             return button;
         }
 
-        private static IDataTemplate CreateDisplayNameTemplate()
-        {
-            return new FuncDataTemplate<object>((_, _) =>
-            {
-                var text = new TextBlock();
-                text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
-                return text;
-            });
-        }
-
         private static IDataTemplate CreateTitleTemplate()
         {
             return new FuncDataTemplate<object>((_, _) =>
@@ -100,12 +90,6 @@ namespace Agent.Views
                 text.Bind(TextBlock.TextProperty, new Binding("Title"));
                 return text;
             });
-        }
-
-        private static ITemplate<Panel?> CreateTwoColumnItemsPanel()
-        {
-            // Two equal-width cells in a single row.
-            return new FuncTemplate<Panel?>(() => new UniformGrid { Rows = 1, Columns = 2 });
         }
     }
 }

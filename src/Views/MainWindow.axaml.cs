@@ -28,6 +28,346 @@ namespace Agent.Views
                     : 120);
         }
 
+        private const double DesignHeight = 760;
+        private const double MaxPageScale = 1.5;
+        private const double MinWideContentHeight = 720;
+        private const double TwoColumnMinWidth = 720;
+        private const double StackedTimelineHeight = 560;
+        private const uint WmQueryEndSession = 0x0011;
+        private const uint WmEndSession = 0x0016;
+
+        private static readonly Avalonia.Media.Imaging.Bitmap? LightThemeBrandIcon;
+        private static readonly Avalonia.Media.Imaging.Bitmap? DarkThemeBrandIcon;
+        private static readonly TimeSpan SelectionReminderDelay;
+
+        private readonly MainWindowViewModel _viewModel = null!;
+        private readonly AgentCoordinator _coordinator = null!;
+        private readonly SingleInstanceActivationService _singleInstanceActivationService = null!;
+        private readonly AgentPresentationState _presentationState = new();
+        private readonly DispatcherTimer _selectionReminderTimer = new();
+        private Control? _selectedTimelineBucketControl;
+        private MiniWindow? _miniWindow;
+        private TrayIcon? _trayIcon;
+        private NativeMenuItem? _trayStartItem;
+        private NativeMenuItem? _trayStopItem;
+        private string? _optionalUpdateSnoozedVersion;
+        private bool _isExplicitExitRequested;
+        private bool _isUpdatePromptOpen;
+        private bool _isOptionalUpdatePromptOpen;
+        private bool _isCoordinatorDisposed;
+        private bool _isCredentialsPromptOpen;
+        private TaskConfirmKind _pendingTaskConfirmKind;
+        private Guid? _pendingConfirmOtherTaskId;
+
+        public MainWindow(
+            MainWindowViewModel viewModel,
+            AgentCoordinator coordinator,
+            SingleInstanceActivationService singleInstanceActivationService) : this()
+        {
+            _viewModel = viewModel;
+            _coordinator = coordinator;
+            _singleInstanceActivationService = singleInstanceActivationService;
+            DataContext = viewModel;
+            Classes.Add(AgentAppInfo.UiModeClass);
+            Icon = AgentIconProvider.Load();
+
+            ThemeBox.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<string>((_, _) => BuildCapitalizedText());
+            TaskBox.ItemTemplate = CreateTitleTemplate();
+            DayTimelineStrip.ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(BuildHorizontalPanel);
+            DayTimelineStrip.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<TimelineHourColumn>((_, _) => BuildHourCell());
+            WeekTimelineRows.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<TimelineDayGroup>((_, _) => BuildWeekDayRow());
+            MonthTimelineCards.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<MonthlyTimelineDayRow>((_, _) => BuildTimelineMonthDayButton());
+            DrawerBucketList.ItemTemplate = CreateTimelineBucketButtonTemplate();
+            RecentScreenshotTiles.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<RecentScreenshotItem>((_, _) => BuildRecentScreenshotTile());
+            ApplyBrandIcon();
+            ActualThemeVariantChanged += (_, _) => ApplyBrandIcon();
+
+            Closing += MainWindow_Closing;
+            SizeChanged += (_, _) => UpdateResponsiveLayoutClasses();
+            Opened += MainWindow_Opened;
+            _viewModel.PropertyChanged += ViewModel_PropertyChanged;
+            _singleInstanceActivationService.ActivationRequested += SingleInstanceActivationService_ActivationRequested;
+            _selectionReminderTimer.Interval = SelectionReminderDelay;
+            _selectionReminderTimer.Tick += SelectionReminderTimer_Tick;
+            if (OperatingSystem.IsWindows())
+            {
+                Win32Properties.AddWndProcHookCallback(this, WindowsSessionEndHook);
+            }
+
+            InitializeTrayIcon();
+        }
+
+        private static Avalonia.Media.Imaging.Bitmap? LoadBrandBitmap(string uri)
+        {
+            try
+            {
+                using var stream = Avalonia.Platform.AssetLoader.Open(new Uri(uri));
+                return new Avalonia.Media.Imaging.Bitmap(stream);
+            }
+            catch (Exception ex)
+            {
+                AgentLog.Error("Failed loading brand icon " + uri + ".", ex);
+                return null;
+            }
+        }
+
+        private void ApplyBrandIcon()
+        {
+            BrandImage.Source = ActualThemeVariant == Avalonia.Styling.ThemeVariant.Dark ? DarkThemeBrandIcon : LightThemeBrandIcon;
+        }
+
+        private async void MainWindow_Opened(object? sender, EventArgs e)
+        {
+            FitWindowToScreen();
+            UpdateResponsiveLayoutClasses();
+            _presentationState.SetMaxVisible();
+            await _viewModel.InitializeCommand.ExecuteAsync(null);
+            UpdateTrayMenuState();
+            RestartSelectionReminder();
+            if (!_viewModel.IsSignedIn)
+            {
+                await PromptCredentialsAsync();
+            }
+
+            await HandleForcedUpdateIfNeededAsync();
+            await HandleOptionalUpdateIfNeededAsync();
+        }
+
+        private void ViewModel_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            switch (e.PropertyName)
+            {
+                case nameof(MainWindowViewModel.IsStartEnabled):
+                case nameof(MainWindowViewModel.CanStop):
+                    UpdateTrayMenuState();
+                    break;
+                case nameof(MainWindowViewModel.IsTrackingActive):
+                case nameof(MainWindowViewModel.IsSignedIn):
+                    RestartSelectionReminder();
+                    break;
+                case nameof(MainWindowViewModel.IsUpdateAvailable):
+                    _ = HandleOptionalUpdateIfNeededAsync();
+                    break;
+                case nameof(MainWindowViewModel.IsUpdateBlocked):
+                    _ = HandleForcedUpdateIfNeededAsync();
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// While signed in and not tracking, a reminder to choose a task and start comes after the
+        /// delay, and again after each further delay.
+        /// </summary>
+        private void RestartSelectionReminder()
+        {
+            _selectionReminderTimer.Stop();
+            if (_viewModel.IsSignedIn && !_viewModel.IsTrackingActive)
+            {
+                _selectionReminderTimer.Start();
+            }
+        }
+
+        private void SelectionReminderTimer_Tick(object? sender, EventArgs e)
+        {
+            if (!_viewModel.IsSignedIn || _viewModel.IsTrackingActive || _isExplicitExitRequested)
+            {
+                _selectionReminderTimer.Stop();
+                return;
+            }
+
+            var message = _viewModel.HasSelectionHint
+                ? _viewModel.SelectionHintText
+                : "You are not tracking time. Press Start tracking when you begin working.";
+            var host = _miniWindow is { IsVisible: true } ? (Window)_miniWindow : this;
+            new Avalonia.Controls.Notifications.WindowNotificationManager(host) { Position = Avalonia.Controls.Notifications.NotificationPosition.BottomRight }
+                .Show(new Avalonia.Controls.Notifications.Notification("Not tracking", message, Avalonia.Controls.Notifications.NotificationType.Information));
+            if (_presentationState.CurrentMode == AgentPresentationMode.TrayHidden && _trayIcon is not null)
+            {
+                _trayIcon.ToolTipText = _viewModel.AgentWindowTitle + ": " + message;
+            }
+        }
+
+        private async Task PromptCredentialsAsync()
+        {
+            if (_isCredentialsPromptOpen || _isExplicitExitRequested)
+            {
+                return;
+            }
+
+            _isCredentialsPromptOpen = true;
+            try
+            {
+                var owner = _miniWindow is { IsVisible: true } ? (Window)_miniWindow : this;
+                if (!owner.IsVisible)
+                {
+                    ShowMaxMode();
+                    owner = this;
+                }
+
+                var window = new CredentialsWindow(_coordinator.CurrentSettings);
+                var accepted = await window.ShowDialog<bool>(owner);
+                if (accepted && window.Settings is not null)
+                {
+                    await _viewModel.ApplySettingsAsync(window.Settings);
+                }
+            }
+            finally
+            {
+                _isCredentialsPromptOpen = false;
+            }
+        }
+
+        private void MiniModeButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            ShowMiniMode();
+        }
+
+        private async void AccountButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (!_viewModel.IsSignedIn)
+            {
+                await PromptCredentialsAsync();
+                return;
+            }
+
+            var signOutItem = new MenuItem { Header = "Sign out" };
+            signOutItem.Click += async (_, _) =>
+            {
+                await _viewModel.SignOutAsync();
+                await PromptCredentialsAsync();
+            };
+            new MenuFlyout { Items = { signOutItem } }.ShowAt(AccountButton);
+        }
+
+        private async void UpdateDownloadButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            await OpenUpdateDownloadAsync();
+        }
+
+        private async void TrackingButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            // Start under a required update opens its prompt instead.
+            if (!_viewModel.IsTrackingActive && _viewModel.IsUpdateBlocked)
+            {
+                await HandleForcedUpdateIfNeededAsync();
+                return;
+            }
+
+            await _viewModel.ToggleTrackingCommand.ExecuteAsync(null);
+        }
+
+        private void HideProjectButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (_viewModel.SelectedProject is { } project)
+            {
+                _viewModel.HideProject(project.Id);
+            }
+        }
+
+        private async void StartTaskButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (_viewModel.SelectedTask is not { } task)
+            {
+                return;
+            }
+
+            // Another task in progress is finished first, after a confirm.
+            if (_viewModel.FindOtherTaskInProgress(task.Id) is { } other)
+            {
+                _pendingConfirmOtherTaskId = other.Task.Id;
+                ShowTaskConfirm(TaskConfirmKind.CompleteOtherThenStart,
+                    $"\"{other.Task.Title}\" ({other.ProjectName}) is in progress. Mark it done and start \"{task.Title}\"?");
+                return;
+            }
+
+            await _viewModel.StartSelectedTaskCommand.ExecuteAsync(null);
+        }
+
+        private void MarkDoneButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (_viewModel.SelectedTask is { } task)
+            {
+                ShowTaskConfirm(TaskConfirmKind.Done, $"Mark \"{task.Title}\" as done?");
+            }
+        }
+
+        private void DeleteTaskButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (_viewModel.SelectedTask is { } task && _viewModel.CanDeleteSelectedTask)
+            {
+                ShowTaskConfirm(TaskConfirmKind.Delete, $"Delete \"{task.Title}\"? This can't be undone.");
+            }
+        }
+
+        private void ShowTaskConfirm(TaskConfirmKind kind, string message)
+        {
+            _pendingTaskConfirmKind = kind;
+            TaskConfirmText.Text = message;
+            TaskConfirmPanel.IsVisible = true;
+        }
+
+        private void TaskConfirmNo_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            _pendingTaskConfirmKind = TaskConfirmKind.None;
+            TaskConfirmPanel.IsVisible = false;
+        }
+
+        private async void TaskConfirmYes_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            var kind = _pendingTaskConfirmKind;
+            _pendingTaskConfirmKind = TaskConfirmKind.None;
+            TaskConfirmPanel.IsVisible = false;
+            switch (kind)
+            {
+                case TaskConfirmKind.Done:
+                    await _viewModel.MarkSelectedTaskDoneCommand.ExecuteAsync(null);
+                    break;
+                case TaskConfirmKind.Delete:
+                    await _viewModel.DeleteSelectedTaskCommand.ExecuteAsync(null);
+                    break;
+                case TaskConfirmKind.CompleteOtherThenStart when _pendingConfirmOtherTaskId is { } otherTaskId:
+                    await _viewModel.CompleteThenStartSelectedTaskAsync(otherTaskId);
+                    break;
+            }
+        }
+
+        private void TimelineMonthDayButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (sender is Button { Tag: MonthlyTimelineDayRow day } button)
+            {
+                SetSelectedTimelineBucketControl(button);
+                _viewModel.SelectMonthDay(day);
+            }
+
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// Fetches the screenshot from the server and shows it in a window of its own.
+        /// </summary>
+        private async void RecentScreenshotButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (sender is not Button { Tag: RecentScreenshotItem item })
+            {
+                return;
+            }
+
+            var bytes = await _viewModel.GetScreenshotImageAsync(item.Id);
+            if (bytes is null)
+            {
+                return;
+            }
+
+            var viewer = new Window
+            {
+                Title = item.Name + " - " + item.TimeText,
+                Width = 960,
+                Height = 600,
+                Content = new Image { Source = new Avalonia.Media.Imaging.Bitmap(new System.IO.MemoryStream(bytes)) }
+            };
+            viewer.Show(this);
+        }
+
         private void CloseTimelineDrawerButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // The highlight is cleared before the drawer closes so no bucket stays marked.
