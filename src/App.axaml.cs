@@ -34,8 +34,8 @@ public partial class App : Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop && _coordinator is not null)
         {
-            // The agent lives in the tray: closing a window never ends it, only Exit does.
-            desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            // A user close only hides the main window to the tray; it closes for real on Exit.
+            desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
             desktop.MainWindow = new MainWindow(_viewModel!, _coordinator, _singleInstanceActivationService!);
         }
 

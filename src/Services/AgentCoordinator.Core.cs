@@ -583,17 +583,7 @@ public sealed partial class AgentCoordinator
             _lastHeartbeatAtUtc = nowUtc;
             state.LastHeartbeatAtUtc = nowUtc;
             _lastActivitySnapshotAttemptUtc = nowUtc;
-            _pendingActivities.Add(new PendingActivity
-            {
-                ClientSessionId = state.ClientSessionId,
-                StartUtc = _lastActivitySnapshotSentUtc ?? state.StartedAtUtc,
-                EndUtc = nowUtc,
-                ActiveSeconds = _activitySnapshotActiveSeconds,
-                TotalSeconds = _activitySnapshotTotalSeconds
-            });
-            _lastActivitySnapshotSentUtc = nowUtc;
-            _activitySnapshotActiveSeconds = 0;
-            _activitySnapshotTotalSeconds = 0;
+            QueueActivitySnapshot(state, nowUtc);
             _ = SendHeartbeatAsync(state, nowUtc);
             SavePendingState();
         }
@@ -805,14 +795,7 @@ public sealed partial class AgentCoordinator
         var state = _activeSession!;
         if (_activitySnapshotTotalSeconds > 0)
         {
-            _pendingActivities.Add(new PendingActivity
-            {
-                ClientSessionId = state.ClientSessionId,
-                StartUtc = _lastActivitySnapshotSentUtc ?? state.StartedAtUtc,
-                EndUtc = endUtc,
-                ActiveSeconds = _activitySnapshotActiveSeconds,
-                TotalSeconds = _activitySnapshotTotalSeconds
-            });
+            QueueActivitySnapshot(state, endUtc);
         }
 
         QueueEndSession(state, endUtc);
@@ -823,6 +806,24 @@ public sealed partial class AgentCoordinator
         _currentClientSessionId = null;
         _timeEntryId = null;
         _lastActivitySnapshotSentUtc = null;
+    }
+
+    /// <summary>
+    /// The activity counted since the last snapshot goes to the queue as one interval.
+    /// </summary>
+    private void QueueActivitySnapshot(ActiveSessionState state, DateTime endUtc)
+    {
+        _pendingActivities.Add(new PendingActivity
+        {
+            ClientSessionId = state.ClientSessionId,
+            StartUtc = _lastActivitySnapshotSentUtc ?? state.StartedAtUtc,
+            EndUtc = endUtc,
+            ActiveSeconds = _activitySnapshotActiveSeconds,
+            TotalSeconds = _activitySnapshotTotalSeconds
+        });
+        _lastActivitySnapshotSentUtc = endUtc;
+        _activitySnapshotActiveSeconds = 0;
+        _activitySnapshotTotalSeconds = 0;
     }
 
     private void QueueEndSession(ActiveSessionState state, DateTime endUtc)
