@@ -180,6 +180,10 @@ public sealed partial class AgentCoordinator
         settings.ThemePreference = AgentSettings.NormalizeThemePreference(_settings?.ThemePreference ?? settings.ThemePreference);
         settings.HiddenProjectIds = _settings?.HiddenProjectIds ?? [];
         _settings = settings;
+        if (!IsRunning && _breakStartedAtUtc is null)
+        {
+            _statusText = "Idle";
+        }
         _settingsStore.Save(settings);
         CreateApiClient();
         await RefreshServerDataAsync();

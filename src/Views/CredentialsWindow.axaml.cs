@@ -37,6 +37,8 @@ public partial class CredentialsWindow : Window
         ContinueButtonControl.IsDefault = true;
         KeyDown += CredentialsWindow_KeyDown;
         EmailBoxControl.TextChanged += EmailBox_TextChanged;
+        // Typing goes to the first empty box as soon as the window opens.
+        Opened += (_, _) => (string.IsNullOrEmpty(EmailBoxControl.Text) ? EmailBoxControl : PasswordBoxControl).Focus();
     }
 
     /// <summary>
