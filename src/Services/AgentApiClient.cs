@@ -150,7 +150,11 @@ public sealed class AgentApiClient : IDisposable
         {
             Content = body is null ? null : JsonContent.Create(body, body.GetType(), options: JsonOptions)
         }, cancellationToken);
-        response.EnsureSuccessStatusCode();
+        if (!response.IsSuccessStatusCode)
+        {
+            throw new HttpRequestException(await ReadRefusalAsync(response, cancellationToken), null, response.StatusCode);
+        }
+
         if (typeof(T) == typeof(object) || response.Content.Headers.ContentLength == 0)
         {
             return default;
@@ -206,6 +210,27 @@ public sealed class AgentApiClient : IDisposable
         _settings.TokenExpiresAt = login.ExpiresAt;
         _tokenRenewed?.Invoke(_settings);
     }
+
+    /// <summary>
+    /// The server's own words for a refusal (its "error" member), else the status.
+    /// </summary>
+    private static async Task<string> ReadRefusalAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        try
+        {
+            if (await response.Content.ReadFromJsonAsync<ServerError>(JsonOptions, cancellationToken) is { Error: { Length: > 0 } error })
+            {
+                return error;
+            }
+        }
+        catch (Exception ex) when (ex is JsonException or NotSupportedException)
+        {
+        }
+
+        return $"the server answered {(int)response.StatusCode} ({response.ReasonPhrase}).";
+    }
+
+    private sealed record ServerError(string? Code, string? Error);
 
     private sealed record TimeEntryResponse(Guid TimeEntryId);
 

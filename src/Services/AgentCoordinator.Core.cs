@@ -348,6 +348,7 @@ public sealed partial class AgentCoordinator
         }
 
         _projects = _projects.Where(p => p.Id != projectId).ToList();
+        _tasks = _tasks.Where(t => t.ProjectId != projectId).ToList();
         EnsureValidProjectAndTaskSelection(_settings, _projects, _tasks);
         _settingsStore.Save(_settings);
         OnStateChanged();

@@ -40,6 +40,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Id of the task whose title last filled the rename box.
     /// </summary>
     private Guid? _renameBoxTaskId;
+    private string? _lastCoordinatorTaskActionMessage;
 
     /// <summary>User picked these lists by hand; respect that until it happens again.</summary>
     private Guid? _userSelectedTaskId;
@@ -497,14 +498,14 @@ public partial class MainWindowViewModel : ViewModelBase
 
         if (string.IsNullOrWhiteSpace(SelectedTaskTitle))
         {
-            TaskActionMessage = "Type a new task name first.";
+            ShowTaskHint("Type a new task name first.");
             return;
         }
 
         // The comparison uses the trimmed text. Titles that differ only by case count as a rename.
         if (string.Equals(task.Title, SelectedTaskTitle.Trim(), StringComparison.Ordinal))
         {
-            TaskActionMessage = "That is already the task name.";
+            ShowTaskHint("That is already the task name.");
             return;
         }
 
@@ -512,6 +513,15 @@ public partial class MainWindowViewModel : ViewModelBase
         // renamed task, even when its id is unchanged.
         _renameBoxTaskId = null;
         await _coordinator.RenameTaskAsync(task.Id, SelectedTaskTitle);
+    }
+
+    /// <summary>
+    /// The coordinator's last message is cleared first, so its next one shows even when it reads the same.
+    /// </summary>
+    private void ShowTaskHint(string text)
+    {
+        _coordinator.ClearTaskActionMessage();
+        TaskActionMessage = text;
     }
 
     [RelayCommand]
@@ -585,7 +595,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var name = AddPanelName?.Trim();
         if (string.IsNullOrWhiteSpace(name))
         {
-            TaskActionMessage = IsAddingProject ? "Enter a project name." : "Enter a task name.";
+            ShowTaskHint(IsAddingProject ? "Enter a project name." : "Enter a task name.");
             return;
         }
 
@@ -955,7 +965,12 @@ public partial class MainWindowViewModel : ViewModelBase
         UpdateBannerText = snapshot.IsUpdateBlocked ? BuildUpdateBlockedText(snapshot) : string.Empty;
         RecoveryBannerText = snapshot.RecoveryBannerText ?? string.Empty;
         SyncBannerText = snapshot.SyncBannerText ?? string.Empty;
-        TaskActionMessage = snapshot.TaskActionMessage ?? string.Empty;
+        // A hint the view model set itself stays until the coordinator's message changes.
+        if (!string.Equals(snapshot.TaskActionMessage, _lastCoordinatorTaskActionMessage, StringComparison.Ordinal))
+        {
+            _lastCoordinatorTaskActionMessage = snapshot.TaskActionMessage;
+            TaskActionMessage = snapshot.TaskActionMessage ?? string.Empty;
+        }
         OnPropertyChanged(nameof(HasCurrentTaskInProgress));
         OnPropertyChanged(nameof(CurrentTaskHeading));
         OnPropertyChanged(nameof(SelectedTaskStatusText));

@@ -151,6 +151,11 @@ namespace Agent.Views
                 case nameof(MainWindowViewModel.IsUpdateBlocked):
                     _ = HandleForcedUpdateIfNeededAsync();
                     break;
+                case nameof(MainWindowViewModel.SelectedTask):
+                    // A confirm names one task: it must not act on another one chosen meanwhile.
+                    _pendingTaskConfirmKind = TaskConfirmKind.None;
+                    TaskConfirmPanel.IsVisible = false;
+                    break;
             }
         }
 
