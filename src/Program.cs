@@ -1,6 +1,9 @@
 using Agent.Services;
 using Agent.ViewModels;
+using System.Runtime.InteropServices;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 
 namespace Agent;
 
@@ -23,6 +26,13 @@ internal static class Program
             new X11DesktopProbe());
         var viewModel = new MainWindowViewModel(coordinator, AppBranding.DisplayName);
         AgentLog.Info($"Agent {AgentAppInfo.Version} starting.");
+        // The end of the desktop session (or a plain kill) sends SIGTERM: the lifetime shuts down, so
+        // the main window's shutdown close saves the state before the process ends.
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+        {
+            context.Cancel = true;
+            Dispatcher.UIThread.Post(() => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown());
+        });
         return BuildAvaloniaApp(() => new App(coordinator, viewModel, singleInstance))
             .StartWithClassicDesktopLifetime(args);
     }

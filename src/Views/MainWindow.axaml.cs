@@ -45,6 +45,8 @@ namespace Agent.Views
         private readonly SingleInstanceActivationService _singleInstanceActivationService = null!;
         private readonly AgentPresentationState _presentationState = new();
         private readonly DispatcherTimer _selectionReminderTimer = new();
+        private Avalonia.Controls.Notifications.WindowNotificationManager? _mainNotifications;
+        private Avalonia.Controls.Notifications.WindowNotificationManager? _miniNotifications;
         private Control? _selectedTimelineBucketControl;
         private MiniWindow? _miniWindow;
         private TrayIcon? _trayIcon;
@@ -89,6 +91,7 @@ namespace Agent.Views
             _singleInstanceActivationService.ActivationRequested += SingleInstanceActivationService_ActivationRequested;
             _selectionReminderTimer.Interval = SelectionReminderDelay;
             _selectionReminderTimer.Tick += SelectionReminderTimer_Tick;
+            _mainNotifications = new Avalonia.Controls.Notifications.WindowNotificationManager(this) { Position = Avalonia.Controls.Notifications.NotificationPosition.BottomRight };
             if (OperatingSystem.IsWindows())
             {
                 Win32Properties.AddWndProcHookCallback(this, WindowsSessionEndHook);
@@ -166,6 +169,11 @@ namespace Agent.Views
         private void RestartSelectionReminder()
         {
             _selectionReminderTimer.Stop();
+            if (_trayIcon is not null)
+            {
+                _trayIcon.ToolTipText = _viewModel.AgentWindowTitle;
+            }
+
             if (_viewModel.IsSignedIn && !_viewModel.IsTrackingActive)
             {
                 _selectionReminderTimer.Start();
@@ -183,9 +191,8 @@ namespace Agent.Views
             var message = _viewModel.HasSelectionHint
                 ? _viewModel.SelectionHintText
                 : "You are not tracking time. Press Start tracking when you begin working.";
-            var host = _miniWindow is { IsVisible: true } ? (Window)_miniWindow : this;
-            new Avalonia.Controls.Notifications.WindowNotificationManager(host) { Position = Avalonia.Controls.Notifications.NotificationPosition.BottomRight }
-                .Show(new Avalonia.Controls.Notifications.Notification("Not tracking", message, Avalonia.Controls.Notifications.NotificationType.Information));
+            var notifications = _miniWindow is { IsVisible: true } ? _miniNotifications : _mainNotifications;
+            notifications?.Show(new Avalonia.Controls.Notifications.Notification("Not tracking", message, Avalonia.Controls.Notifications.NotificationType.Information));
             if (_presentationState.CurrentMode == AgentPresentationMode.TrayHidden && _trayIcon is not null)
             {
                 _trayIcon.ToolTipText = _viewModel.AgentWindowTitle + ": " + message;
@@ -654,12 +661,14 @@ namespace Agent.Views
 
             _miniWindow = new MiniWindow(_viewModel, PromptCredentialsAsync, HandleMiniRestoreRequest, MinimizeToTray, OpenUpdateDownloadAsync);
             _miniWindow.Closed += MiniWindow_Closed;
+            _miniNotifications = new Avalonia.Controls.Notifications.WindowNotificationManager(_miniWindow) { Position = Avalonia.Controls.Notifications.NotificationPosition.BottomRight };
         }
 
         private void MiniWindow_Closed(object? sender, EventArgs e)
         {
             // Clearing the reference makes the next EnsureMiniWindow build a fresh window.
             _miniWindow = null;
+            _miniNotifications = null;
         }
 
         private void HandleMiniRestoreRequest()
@@ -844,6 +853,19 @@ namespace Agent.Views
                 trayMenu.Add(exitItem);
 
                 _trayIcon.Menu = trayMenu;
+                // A tray icon only reaches the platform once it is one of the application's icons.
+                if (Application.Current is { } application)
+                {
+                    var icons = TrayIcon.GetIcons(application);
+                    if (icons is null)
+                    {
+                        icons = new TrayIcons();
+                        TrayIcon.SetIcons(application, icons);
+                    }
+
+                    icons.Add(_trayIcon);
+                }
+
                 UpdateTrayMenuState();
             }
             catch (Exception ex)
@@ -988,6 +1010,11 @@ namespace Agent.Views
 
             _trayIcon.Clicked -= TrayIcon_Clicked;
             _trayIcon.IsVisible = false;
+            if (Application.Current is { } application)
+            {
+                TrayIcon.GetIcons(application)?.Remove(_trayIcon);
+            }
+
             _trayIcon.Dispose();
             _trayIcon = null;
             // Clearing the items makes UpdateTrayMenuState a no-op after disposal.
