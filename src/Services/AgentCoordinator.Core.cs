@@ -59,7 +59,7 @@ public sealed partial class AgentCoordinator
     private readonly List<PendingAppUsageSessionState> _pendingAppUsageSessions = [];
     private readonly List<PendingTimeInvalidation> _pendingTimeInvalidations = [];
 
-    private readonly Queue<int> _rollingActivitySamples = new();
+    private readonly Queue<(int ObservedSeconds, int ActiveSeconds)> _rollingActivitySamples = new();
     private int _rollingWindowObservedSeconds;
     private int _rollingWindowActiveSeconds;
     private readonly object _bucketActivitySamplesLock = new();
@@ -211,6 +211,10 @@ public sealed partial class AgentCoordinator
         _serverSessions = [];
         _localEndedSessions.Clear();
         _recentScreenshots = [];
+        _isAutoResumeArmed = false;
+        _autoResumeActiveSinceUtc = null;
+        ResetIdleLifecycle();
+        ResetPolicyViolationState(clearRules: true);
         _connectionStatus = "Disconnected";
         _statusText = "Signed out";
         OnStateChanged();
@@ -556,7 +560,7 @@ public sealed partial class AgentCoordinator
             ClearRecoveryBanner();
         }
 
-        await FlushPendingAsync();
+        await FlushPendingAsync(nowUtc);
         if (_apiClient is not null && (_lastServerRefreshUtc is null || nowUtc - _lastServerRefreshUtc >= ServerRefreshInterval))
         {
             await RefreshServerDataAsync();
@@ -612,8 +616,8 @@ public sealed partial class AgentCoordinator
     }
 
     /// <summary>
-    /// Idle events go to the server as they happen. Auto-stop ends the session at the moment the
-    /// idle time began and sends the idle time as an invalidation.
+    /// Idle events go to the server as they happen. Auto-stop ends the session now and sends the
+    /// idle time as an invalidation.
     /// </summary>
     private async Task HandleIdleEventAsync(string? idleEvent, DateTime nowUtc)
     {
@@ -623,6 +627,9 @@ public sealed partial class AgentCoordinator
         }
 
         var idleStartedAtUtc = _idleStartedAtUtc;
+        // Auto-stop ends the session below: the event still names the session it stopped.
+        var eventClientSessionId = _currentClientSessionId;
+        var eventTimeEntryId = _timeEntryId;
         if (idleEvent == "auto_stop" && IsRunning)
         {
             _autoResumeProjectId = _activeSession!.ProjectId;
@@ -657,8 +664,8 @@ public sealed partial class AgentCoordinator
             await _apiClient.SendIdleUpdateAsync(
                 isIdle: idleEvent != "idle_cleared",
                 occurredAtUtc: nowUtc,
-                clientSessionId: _currentClientSessionId,
-                timeEntryId: _timeEntryId,
+                clientSessionId: eventClientSessionId,
+                timeEntryId: eventTimeEntryId,
                 eventType: idleEvent,
                 idleMinutesBeforeReset: idleStartedAtUtc.HasValue ? (int)(nowUtc - idleStartedAtUtc.Value).TotalMinutes : null,
                 suspiciousProcessName: null,
@@ -1019,8 +1026,9 @@ public sealed partial class AgentCoordinator
     {
         _screenshotsEnabled = config.ScreenshotsEnabled;
         _screenshotIntervalMinutes = Math.Max(1, config.ScreenshotIntervalMinutes);
-        _settings!.IdleWarnMinutes = config.IdleWarnMinutes;
-        _settings.AutoStopIdleMinutes = config.AutoStopIdleMinutes;
+        // A server that leaves the idle minutes out keeps the agent's defaults.
+        _settings!.IdleWarnMinutes = config.IdleWarnMinutes > 0 ? config.IdleWarnMinutes : null;
+        _settings.AutoStopIdleMinutes = config.AutoStopIdleMinutes > 0 ? config.AutoStopIdleMinutes : null;
         _settings.StandardWorkdayMinutes = config.StandardWorkdayMinutes > 0 ? config.StandardWorkdayMinutes : 480;
         _suspiciousProcessPatterns = config.SuspiciousProcessPatterns?.ToList() ?? SuspiciousToolDetector.DefaultProcessPatterns.ToList();
         _suspiciousWindowKeywords = config.SuspiciousWindowKeywords?.ToList() ?? SuspiciousToolDetector.DefaultWindowKeywords.ToList();
@@ -1065,7 +1073,7 @@ public sealed partial class AgentCoordinator
     /// time invalidations. An unreachable server keeps the rest for later; an item the server
     /// refuses outright is dropped.
     /// </summary>
-    private async Task FlushPendingAsync()
+    private async Task FlushPendingAsync(DateTime? nowUtc = null)
     {
         if (_apiClient is null || _isFlushing || CountPending().Total == 0)
         {
@@ -1111,7 +1119,7 @@ public sealed partial class AgentCoordinator
             }
 
             // App usage is sent once its sessions can no longer be extended.
-            var closedAppUsage = _pendingAppUsageSessions.Where(x => x.EndUtc < DateTime.UtcNow - AppUsageMergeGapTolerance).ToList();
+            var closedAppUsage = _pendingAppUsageSessions.Where(x => x.EndUtc < (nowUtc ?? DateTime.UtcNow) - AppUsageMergeGapTolerance).ToList();
             if (closedAppUsage.Count > 0)
             {
                 await SendOrDropAsync(() => client.SendAppUsageAsync(closedAppUsage));

@@ -419,7 +419,7 @@ public sealed partial class AgentCoordinator : IDisposable
         var weightedActiveSeconds = isActive ? normalizedSampleSeconds : 0;
 
         // Inactive samples enqueue 0, so they still occupy the window and lower the active share.
-        _rollingActivitySamples.Enqueue(weightedActiveSeconds);
+        _rollingActivitySamples.Enqueue((normalizedSampleSeconds, weightedActiveSeconds));
         _rollingWindowObservedSeconds += normalizedSampleSeconds;
         _rollingWindowActiveSeconds += weightedActiveSeconds;
 
@@ -429,8 +429,8 @@ public sealed partial class AgentCoordinator : IDisposable
             // The window is trimmed from the oldest sample forward until the observed total is
             // back within RollingActivityWindowSeconds, and both running totals are floored at
             // zero.
-            _rollingWindowObservedSeconds = Math.Max(0, _rollingWindowObservedSeconds - normalizedSampleSeconds);
-            _rollingWindowActiveSeconds = Math.Max(0, _rollingWindowActiveSeconds - removed);
+            _rollingWindowObservedSeconds = Math.Max(0, _rollingWindowObservedSeconds - removed.ObservedSeconds);
+            _rollingWindowActiveSeconds = Math.Max(0, _rollingWindowActiveSeconds - removed.ActiveSeconds);
         }
     }
 
