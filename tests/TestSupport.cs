@@ -11,11 +11,19 @@ namespace Agent.Tests;
 /// <summary>
 /// Runs the stub server on a free loopback port for the tests of one class.
 /// </summary>
-public sealed class StubServerFixture : IDisposable
+public class StubServerFixture : IDisposable
 {
     private readonly Process _process;
 
     public StubServerFixture()
+        : this(new Dictionary<string, string>())
+    {
+    }
+
+    /// <summary>
+    /// Starts the stub with environment variables set, such as its STUB_* overrides.
+    /// </summary>
+    protected StubServerFixture(IReadOnlyDictionary<string, string> environment)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -31,12 +39,18 @@ public sealed class StubServerFixture : IDisposable
 
         var outputFolder = Path.GetRelativePath(Path.Combine(root.FullName, "tests"), AppContext.BaseDirectory);
         var stubDll = Path.Combine(root.FullName, "stubs", outputFolder, "StubServer.dll");
-        _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{stubDll}\" --urls {BaseUrl}")
+        var startInfo = new ProcessStartInfo("dotnet", $"\"{stubDll}\" --urls {BaseUrl}")
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             WorkingDirectory = Path.GetDirectoryName(stubDll)!
-        })!;
+        };
+        foreach (var (name, value) in environment)
+        {
+            startInfo.Environment[name] = value;
+        }
+
+        _process = Process.Start(startInfo)!;
         _process.OutputDataReceived += (_, _) => { };
         _process.BeginOutputReadLine();
         using var client = new HttpClient();

@@ -713,7 +713,10 @@ public sealed partial class AgentCoordinator
         }
 
         var interval = TimeSpan.FromMinutes(Math.Max(1, _screenshotIntervalMinutes));
-        if (_screenshotWindowStartUtc is null || nowUtc >= _screenshotWindowStartUtc + interval)
+        // A moment drawn near a window's end that passed between two ticks is taken now, before
+        // the window moves on.
+        var overdue = _nextScreenshotDueUtc is { } due && nowUtc >= due;
+        if (!overdue && (_screenshotWindowStartUtc is null || nowUtc >= _screenshotWindowStartUtc + interval))
         {
             var windowStart = _screenshotWindowStartUtc ?? _activeSession!.StartedAtUtc;
             while (nowUtc >= windowStart + interval)
@@ -1225,7 +1228,10 @@ public sealed partial class AgentCoordinator
     {
         return Version.TryParse(candidate, out var candidateVersion)
                && Version.TryParse(current, out var currentVersion)
-               && candidateVersion > currentVersion;
+               && Normalize(candidateVersion) > Normalize(currentVersion);
+
+        // "1.0" and "1.0.0.0" name the same version as "1.0.0".
+        static Version Normalize(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
     }
 
     private AgentSnapshot BuildSnapshot()

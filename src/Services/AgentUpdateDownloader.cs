@@ -48,7 +48,7 @@ public static class AgentUpdateDownloader
         var actual = Convert.ToHexString(hash.GetHashAndReset());
         if (!string.IsNullOrWhiteSpace(expected) && !string.Equals(actual, expected.Trim(), StringComparison.OrdinalIgnoreCase))
         {
-            File.Delete(installerPath);
+            Directory.Delete(folder, recursive: true);
             throw new InvalidOperationException("The downloaded update failed its SHA-256 check.");
         }
 

@@ -957,12 +957,13 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         ApplyThemePreference(normalizedTheme);
 
-        IsUpdateBlocked = snapshot.IsUpdateBlocked;
-        IsUpdateAvailable = snapshot.IsUpdateAvailable;
         UpdateDownloadUrl = snapshot.UpdateDownloadUrl;
         LatestVersion = snapshot.LatestVersion;
         UpdateAvailableText = snapshot.IsUpdateAvailable ? BuildUpdateAvailableText(snapshot) : string.Empty;
         UpdateBannerText = snapshot.IsUpdateBlocked ? BuildUpdateBlockedText(snapshot) : string.Empty;
+        // The flags go last: their change opens the update prompts, which read the values above.
+        IsUpdateBlocked = snapshot.IsUpdateBlocked;
+        IsUpdateAvailable = snapshot.IsUpdateAvailable;
         RecoveryBannerText = snapshot.RecoveryBannerText ?? string.Empty;
         SyncBannerText = snapshot.SyncBannerText ?? string.Empty;
         // A hint the view model set itself stays until the coordinator's message changes.

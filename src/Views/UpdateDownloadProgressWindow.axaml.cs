@@ -76,15 +76,15 @@ public partial class UpdateDownloadProgressWindow : Window
 				AgentProductionMode.TargetVersion,
 				AgentProductionMode.ApplicationSha256);
 
-			// The caller's ShowDialog completes with true here, before preparation and updater
-			// launch run.
-			Close(true);
+			StatusText.Text = "Starting the update...";
 			if (PrepareForUpdate != null)
 			{
 				await PrepareForUpdate();
 			}
 			await AgentUpdateDownloader.LaunchPreparedUpdaterAsync(result);
 
+			// The caller's ShowDialog completes with true once the installer runs.
+			Close(true);
 			((App?)Application.Current)?.RequestShutdown();
 		}
 		catch (Exception ex)
