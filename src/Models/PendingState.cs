@@ -93,4 +93,7 @@ public sealed class AgentPendingState
     public List<BucketActivitySampleState> BucketSamples { get; set; } = [];
     public List<BreakPeriod> Breaks { get; set; } = [];
     public DateTime? LastSyncUtc { get; set; }
+    public DateTime? BreakStartedAtUtc { get; set; }
+    public Guid? BreakProjectId { get; set; }
+    public Guid? BreakTaskId { get; set; }
 }

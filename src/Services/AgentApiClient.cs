@@ -185,7 +185,21 @@ public sealed class AgentApiClient : IDisposable
     private Task<HttpResponseMessage> SendWithTokenAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _settings.Token);
-        return _http.SendAsync(request, cancellationToken);
+        return TimeoutAsUnreachable(_http.SendAsync(request, cancellationToken), cancellationToken);
+    }
+
+    // HttpClient reports its own timeout as a cancellation; a server that does not answer is an
+    // unreachable one to the agent: the queue keeps the work and the status reads Disconnected.
+    private static async Task<HttpResponseMessage> TimeoutAsUnreachable(Task<HttpResponseMessage> send, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await send;
+        }
+        catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
+        {
+            throw new HttpRequestException("The server did not answer in time.", ex);
+        }
     }
 
     private async Task RenewTokenAsync(CancellationToken cancellationToken)
@@ -195,10 +209,10 @@ public sealed class AgentApiClient : IDisposable
             return;
         }
 
-        using var response = await _http.PostAsJsonAsync(
+        using var response = await TimeoutAsUnreachable(_http.PostAsJsonAsync(
             "api/auth/agent-login",
             new { email = _settings.AgentEmail, password = _settings.AgentPassword, organizationId = (Guid?)_settings.OrganizationId },
-            cancellationToken);
+            cancellationToken), cancellationToken);
         response.EnsureSuccessStatusCode();
         var login = await response.Content.ReadFromJsonAsync<LoginResponse>(JsonOptions, cancellationToken);
         if (string.IsNullOrWhiteSpace(login?.Token))

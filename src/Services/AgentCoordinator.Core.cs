@@ -153,6 +153,9 @@ public sealed partial class AgentCoordinator
         _pendingTimeInvalidations.AddRange(saved.TimeInvalidations);
         _breaks.AddRange(saved.Breaks.Where(b => b.EndLocal > DateTime.Today.AddDays(-31)));
         _lastSyncUtc = saved.LastSyncUtc;
+        // A break taken before a restart goes on; Resume starts its project and task.
+        (_breakStartedAtUtc, _breakProjectId, _breakTaskId) = (saved.BreakStartedAtUtc, saved.BreakProjectId, saved.BreakTaskId);
+        _statusText = _breakStartedAtUtc.HasValue ? "On break" : _statusText;
         RestoreBucketActivitySamples(saved.BucketSamples);
 
         if (IsSignedIn)
@@ -167,6 +170,8 @@ public sealed partial class AgentCoordinator
             await RecoverActiveSessionAsync(saved.ActiveSession, DateTime.UtcNow);
         }
 
+        // What an earlier run left queued is sent now rather than at the first tick.
+        await FlushPendingAsync();
         SavePendingState();
         OnStateChanged();
         if (_loopPeriod != Timeout.InfiniteTimeSpan)
@@ -1211,7 +1216,10 @@ public sealed partial class AgentCoordinator
                     .Select(x => new BucketActivitySampleState { BucketStart = x.Key, ActiveSeconds = x.Value.ActiveSeconds, TotalSeconds = x.Value.TotalSeconds })
                     .ToList(),
                 Breaks = _breaks.ToList(),
-                LastSyncUtc = _lastSyncUtc
+                LastSyncUtc = _lastSyncUtc,
+                BreakStartedAtUtc = _breakStartedAtUtc,
+                BreakProjectId = _breakProjectId,
+                BreakTaskId = _breakTaskId
             });
         }
         catch (IOException ex)
