@@ -1118,11 +1118,16 @@ public sealed partial class AgentCoordinator
                 _pendingActivities.RemoveRange(0, activities.Count);
             }
 
-            while (_pendingScreenshotBatches.Count > 0)
+            if (_pendingScreenshotBatches.Count > 0)
             {
-                var batch = _pendingScreenshotBatches[0];
-                await SendOrDropAsync(() => client.UploadScreenshotsAsync(batch));
-                _pendingScreenshotBatches.RemoveAt(0);
+                while (_pendingScreenshotBatches.Count > 0)
+                {
+                    var batch = _pendingScreenshotBatches[0];
+                    await SendOrDropAsync(() => client.UploadScreenshotsAsync(batch));
+                    _pendingScreenshotBatches.RemoveAt(0);
+                }
+
+                // The tiles are read again once, after the last batch.
                 _recentScreenshots = await client.GetRecentScreenshotsAsync();
             }
 
