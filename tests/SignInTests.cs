@@ -43,6 +43,8 @@ public sealed class SignInTests(StubServerFixture server) : IClassFixture<StubSe
 
         await viewModel.ApplySettingsAsync(await server.SignInAsync("ana@example.com", "secret1"));
         Assert.Equal("Idle", harness.Last!.StatusText);
+        await viewModel.SignOutAsync();
+        Assert.False(harness.Last!.ScreenshotsEnabled);
     }
 
     [Theory]

@@ -70,6 +70,24 @@ public sealed class SyncRecoveryTests(StubServerFixture server) : IClassFixture<
     }
 
     [Fact]
+    public async Task ASavedSessionAfterAGapClosesAtItsLastSignalAndTracksOnAsANewOne()
+    {
+        using var harness = new CoordinatorHarness();
+        var settings = await server.SignInAsync("ana@example.com", "secret1");
+        harness.SettingsStore.Save(settings);
+        var signal = DateTime.UtcNow.AddMinutes(-10);
+        var session = Session(DateTime.UtcNow.AddHours(-2), signal);
+        harness.StateStore.Save(new AgentPendingState { ActiveSession = session, LifecycleOperations = [Op("start_session", session, session.StartedAtUtc)] });
+
+        await harness.Coordinator.InitializeAsync();
+
+        Assert.Equal((true, "Tracking"), (harness.Last!.IsRunning, harness.Last.StatusText));
+        Assert.NotNull(harness.Last.RecoveryBannerText);
+        var entry = (await ServerSessionsAsync(settings)).Single(s => s.ClientSessionId == session.ClientSessionId);
+        Assert.Equal(signal.ToLocalTime(), entry.EndTime);
+    }
+
+    [Fact]
     public async Task AClockGapEndsTheLiveSessionAtItsLastTickAndGoesOnAsANewOne()
     {
         using var harness = new CoordinatorHarness();

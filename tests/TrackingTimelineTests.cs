@@ -16,6 +16,7 @@ public sealed class TrackingTimelineTests(StubServerFixture server) : IClassFixt
         await viewModel.InitializeCommand.ExecuteAsync(null);
 
         await viewModel.StartTimerCommand.ExecuteAsync(null);
+        Assert.Equal(0, harness.Last!.PendingCounts.Total);
         var startedUtc = DateTime.UtcNow;
         await harness.Coordinator.TickAsync(startedUtc.AddSeconds(5));
         Assert.True(harness.Last!.IsRunning);

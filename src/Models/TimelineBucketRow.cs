@@ -83,7 +83,7 @@ public sealed record TimelineBucketRow(
 
     public string DrawerEvidenceText => IsRunning
         ? "This bucket is still running."
-        : HasTrackedTime ? $"{ActivityPercent}% keyboard and mouse activity." : "No tracked time in this bucket.";
+        : IsActive || IsInactive ? $"{ActivityPercent}% keyboard and mouse activity." : "No tracked time in this bucket.";
 
     public string LastCompletionTitle => StatusText;
 

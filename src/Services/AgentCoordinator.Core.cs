@@ -216,6 +216,8 @@ public sealed partial class AgentCoordinator
         _serverSessions = [];
         _localEndedSessions.Clear();
         _recentScreenshots = [];
+        _screenshotsEnabled = false;
+        _screenshotIntervalMinutes = 10;
         _isAutoResumeArmed = false;
         _autoResumeActiveSinceUtc = null;
         ResetIdleLifecycle();
@@ -900,6 +902,7 @@ public sealed partial class AgentCoordinator
             if (IsSignedIn)
             {
                 BeginSession(state.ProjectId, state.TaskItemId, nowUtc);
+                _statusText = "Tracking";
             }
 
             SetRecoveryBanner("The previous session was closed at its last activity and tracking went on as a new session.", 10);
@@ -1158,6 +1161,7 @@ public sealed partial class AgentCoordinator
         {
             _isFlushing = false;
             SavePendingState();
+            OnStateChanged();
         }
     }
 
@@ -1252,6 +1256,8 @@ public sealed partial class AgentCoordinator
         var now = DateTime.Now;
         var sessions = _serverSessions
             .Where(s => s.ClientSessionId is null || s.ClientSessionId != _currentClientSessionId)
+            // A session ended here is ended, whatever the server's earlier copy still says.
+            .Where(s => !s.IsOpen || _localEndedSessions.All(local => local.ClientSessionId != s.ClientSessionId))
             .ToList();
         // Sessions ended here but not yet known to the server still count.
         sessions.AddRange(_localEndedSessions.Where(local => sessions.All(s => s.ClientSessionId != local.ClientSessionId)));

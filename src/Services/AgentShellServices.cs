@@ -64,17 +64,25 @@ public sealed class SingleInstanceActivationService : IDisposable
         Directory.CreateDirectory(directory);
         var socketPath = Path.Combine(directory, "agent-instance.sock");
         var endpoint = new UnixDomainSocketEndPoint(socketPath);
+        var connected = false;
         try
         {
             using var client = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
             client.Connect(endpoint);
+            connected = true;
             client.Send("activate"u8);
             return null;
         }
-        catch (SocketException)
+        catch (SocketException) when (!connected)
         {
             // Nobody listens: a socket file left by a crash is stale.
             File.Delete(socketPath);
+        }
+        catch (SocketException)
+        {
+            // The first instance took the connection and closed it before the message: it came
+            // forward all the same.
+            return null;
         }
 
         var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);

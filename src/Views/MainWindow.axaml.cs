@@ -121,6 +121,8 @@ namespace Agent.Views
 
         private async void MainWindow_Opened(object? sender, EventArgs e)
         {
+            // The window opens again each time it is shown after a hide: the start-up runs once.
+            Opened -= MainWindow_Opened;
             FitWindowToScreen();
             UpdateResponsiveLayoutClasses();
             _presentationState.SetMaxVisible();
