@@ -217,7 +217,6 @@ public sealed partial class AgentCoordinator
         _localEndedSessions.Clear();
         _recentScreenshots = [];
         _screenshotsEnabled = false;
-        _screenshotIntervalMinutes = 10;
         _isAutoResumeArmed = false;
         _autoResumeActiveSinceUtc = null;
         ResetIdleLifecycle();
@@ -248,6 +247,8 @@ public sealed partial class AgentCoordinator
         SavePendingState();
         OnStateChanged();
         await FlushPendingAsync();
+        // The sent queue shows at once rather than at the next tick.
+        OnStateChanged();
     }
 
     public async Task StopTimerAsync()
@@ -294,6 +295,7 @@ public sealed partial class AgentCoordinator
         SavePendingState();
         OnStateChanged();
         await FlushPendingAsync();
+        OnStateChanged();
     }
 
     public async Task ResumeFromBreakAsync()
@@ -1161,7 +1163,6 @@ public sealed partial class AgentCoordinator
         {
             _isFlushing = false;
             SavePendingState();
-            OnStateChanged();
         }
     }
 
