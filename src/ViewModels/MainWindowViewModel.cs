@@ -512,7 +512,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // Clearing this id makes the next selected-task change refill SelectedTaskTitle from the
         // renamed task, even when its id is unchanged.
         _renameBoxTaskId = null;
-        await _coordinator.RenameTaskAsync(task.Id, SelectedTaskTitle);
+        await _coordinator.RenameTaskAsync(task.Id, SelectedTaskTitle.Trim());
     }
 
     /// <summary>
