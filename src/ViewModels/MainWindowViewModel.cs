@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using Agent.Models;
 using Agent.Services;
 using Agent.Utils;

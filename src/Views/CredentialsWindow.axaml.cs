@@ -1,6 +1,5 @@
 using Agent.Models;
 using System.Text.Json;
-using System.Security.Cryptography;
 using System.Text;
 using Avalonia;
 using Avalonia.Automation;

@@ -1,21 +1,10 @@
-using System;
-using System.IO;
-using System.Net.Http;
-using Agent.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.Documents;
 using Avalonia.Data;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Material.Icons;
-using Material.Icons.Avalonia;
-using IOPath = System.IO.Path;
 
 namespace Agent.Views;
 

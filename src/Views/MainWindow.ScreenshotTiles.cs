@@ -1,24 +1,10 @@
-using System.IO;
-using System.Linq.Expressions;
-using System.Text.Json;
 using Avalonia;
-using AvaloniaColor = Avalonia.Media.Color;
 using Avalonia.Controls;
 using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using DrawingBitmap = System.Drawing.Bitmap;
-using DrawingColor = System.Drawing.Color;
-using DrawingRectangle = System.Drawing.Rectangle;
-using DrawingSize = System.Drawing.Size;
-using IoPath = System.IO.Path;
 
 namespace Agent.Views
 {

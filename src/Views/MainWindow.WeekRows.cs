@@ -1,29 +1,12 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Reactive;
-using Avalonia.VisualTree;
 using Agent.Models;
-using Agent.Services;
-using Avalonia.Controls.Shapes;
-using WindowNotificationManager = Avalonia.Controls.Notifications.WindowNotificationManager;
-using Notification = Avalonia.Controls.Notifications.Notification;
-using NotificationType = Avalonia.Controls.Notifications.NotificationType;
-using Avalonia.Platform.Storage;
-using Microsoft.Win32;
 
 namespace Agent.Views;
 
