@@ -66,12 +66,12 @@ public sealed record TimelineDayGroup(
             for (var chartHour = firstHour; chartHour <= lastHour; chartHour++)
             {
                 var pillsInColumn = new List<TimelineBucketRow>(6);
-                for (var bf = 0; bf < 60; bf += 10)
+                for (var minute = 0; minute < 60; minute += 10)
                 {
                     // Slots match buckets by exact StartTime, so a bucket off a ten-minute
                     // boundary of this date is never shown. Empty slots get a NoEvidence
                     // placeholder.
-                    var rowStart = Date.Date.AddHours(chartHour).AddMinutes(bf);
+                    var rowStart = Date.Date.AddHours(chartHour).AddMinutes(minute);
                     pillsInColumn.Add(
                         Buckets.FirstOrDefault(b => b.StartTime == rowStart) ??
                         new TimelineBucketRow(

@@ -295,7 +295,7 @@ public sealed partial class AgentCoordinator : IDisposable
         TimeSpan nominalInterval,
         TimeSpan sleepGapThreshold)
     {
-        return ResolveActivityTick(nowUtc, previousTickUtc, sessionStartedAtUtc, nominalInterval, sleepGapThreshold).Item1;
+        return ResolveActivityTick(nowUtc, previousTickUtc, sessionStartedAtUtc, nominalInterval, sleepGapThreshold).TickSeconds;
     }
 
     internal static (int TickSeconds, DateTime AccountedEndUtc) ResolveActivityTick(
@@ -337,7 +337,7 @@ public sealed partial class AgentCoordinator : IDisposable
 
     private void RecordBucketActivitySample(DateTime nowLocal, bool isActive, int sampleSeconds)
     {
-        var sampleSeconds_ = Math.Max(1, sampleSeconds);
+        var normalizedSampleSeconds = Math.Max(1, sampleSeconds);
         var bucketStart = DashboardSnapshotBuilder.FloorToBucket(nowLocal);
         // Buckets are kept for seven days before today's local midnight.
         var oldestKept = nowLocal.Date.AddDays(-7);
@@ -348,8 +348,8 @@ public sealed partial class AgentCoordinator : IDisposable
             // For a new bucket, current is left at its default and the sums start from there.
             _bucketActivitySamples.TryGetValue(bucketStart, out var current);
             _bucketActivitySamples[bucketStart] = new BucketActivitySample(
-                current.ActiveSeconds + (isActive ? sampleSeconds_ : 0),
-                current.TotalSeconds + sampleSeconds_);
+                current.ActiveSeconds + (isActive ? normalizedSampleSeconds : 0),
+                current.TotalSeconds + normalizedSampleSeconds);
 
             foreach (var key in _bucketActivitySamples.Keys.Where(k => k < oldestKept).ToList())
             {

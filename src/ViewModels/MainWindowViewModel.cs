@@ -895,15 +895,14 @@ public partial class MainWindowViewModel : ViewModelBase
         DailySummarySubtitle = snapshot.DailySummary.Subtitle ?? string.Empty;
         DailyNarrative = snapshot.DailySummary.Narrative;
 
-        var workMinutes = Math.Max(1, _coordinator.CurrentSettings?.StandardWorkdayMinutes ?? 480);
         var worked = Math.Max(0, snapshot.DailySummary.TotalMinutes);
         WorkedTodayText = DashboardDisplayText.FormatDuration(worked);
-        RemainingTodayText = DashboardDisplayText.FormatDuration(Math.Max(0, workMinutes - worked));
+        RemainingTodayText = DashboardDisplayText.FormatDuration(Math.Max(0, dayGoalMinutes - worked));
         // Progress is a fraction between 0 and 1. For example, 300 of 480 minutes gives 0.625, and
         // 600 of 480 is clamped to 1, with 0 remaining.
-        WorkdayProgress = Math.Clamp((double)worked / workMinutes, 0d, 1d);
+        WorkdayProgress = Math.Clamp((double)worked / dayGoalMinutes, 0d, 1d);
         // 480 gives "8h goal"; 450 gives "7h 30m goal".
-        WorkdayGoalText = workMinutes % 60 == 0 ? $"{workMinutes / 60}h goal" : $"{workMinutes / 60}h {workMinutes % 60}m goal";
+        WorkdayGoalText = dayGoalMinutes % 60 == 0 ? $"{dayGoalMinutes / 60}h goal" : $"{dayGoalMinutes / 60}h {dayGoalMinutes % 60}m goal";
 
         ActivePercent = snapshot.DailySummary.ActivePercent;
         InactivePercent = snapshot.DailySummary.InactivePercent;
@@ -1265,7 +1264,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void CloseTimelineDrawer()
     {
         _timelineSelectionMemory = null;
-        SyncSelectedTimelineDrawer();
+        ResetSelectedTimelineDrawer();
     }
 
     public void ResetSelectedTaskTitle()
@@ -1277,7 +1276,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// This resets only the drawer display and leaves the remembered selection alone. Callers that
     /// want it forgotten clear the memory themselves.
     /// </summary>
-    private void SyncSelectedTimelineDrawer()
+    private void ResetSelectedTimelineDrawer()
     {
         IsTimelineDrawerOpen = false;
         SelectedTimelineDayBuckets.Clear();
@@ -1301,7 +1300,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (previousSelection is null)
         {
-            SyncSelectedTimelineDrawer();
+            ResetSelectedTimelineDrawer();
             return;
         }
 
@@ -1311,7 +1310,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
 
         _timelineSelectionMemory = null;
-        SyncSelectedTimelineDrawer();
+        ResetSelectedTimelineDrawer();
     }
 
     /// <summary>

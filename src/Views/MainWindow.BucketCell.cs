@@ -24,8 +24,8 @@ public partial class MainWindow : Window
                 Button.ClickEvent,
                 TimelineBucketButton_Click,
                 RoutingStrategies.Direct | RoutingStrategies.Bubble);
-            // An empty binding path puts the whole data context into Tag. The click handler reads
-            // it as a DateTimeOffset, and anything else becomes a null bucket start.
+            // An empty binding path puts the whole data context, the bucket row, into Tag, where
+            // the click handler reads it.
             bucketButton.Bind(Control.TagProperty, new Binding());
             bucketButton.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
 

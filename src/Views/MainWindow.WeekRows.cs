@@ -90,8 +90,7 @@ public partial class MainWindow : Window
         button.BindClass("bucket-active", new Binding("IsActive"), null!);
         button.BindClass("bucket-inactive", new Binding("IsInactive"), null!);
         button.BindClass("bucket-empty", new Binding("IsEmpty"), null!);
-        // Every bucket on any day opens today's detail view. The handler does not look at which
-        // bucket was clicked.
+        // The handler opens the drawer on the clicked bucket's own day.
         button.AddHandler(Button.ClickEvent, TimelineBucketButton_Click, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         // Tag holds the bucket's own data item, so it can be reached from the sender.
         button.Bind(Control.TagProperty, new Binding());
